@@ -1,0 +1,341 @@
+using AWAI.Framework;
+using AWAI.Framework.Classes;
+using AWAI.Framework.Classes.HistoryType;
+using AWAI.Framework.Filtering;
+using KAPI.Classes.Fields;
+using KQC.Logging;
+using Pelrarel.Config;
+using Pelrarel.Shared.Dto;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace Pelrarel.Act
+{
+    public partial class ActManager
+    {
+        #region Properties
+        private readonly ConfiguredAccount _config;
+        /// <summary>
+        /// Gets the global settings
+        /// </summary>
+        public GlobalPreferences GlobalPreferences { get; }
+        /// <summary>
+        /// List of selected user fields (ACT version)
+        /// </summary>
+        public List<Field> ContactFieldNamesAct { get; private set; }
+        /// <summary>
+        /// List of selected user fields (KAPI version)
+        /// </summary>
+        public List<DBField> ContactFieldNamesKapi { get; private set; }
+
+        private AWAIFramework _awaiFramework;
+        private KAPIFramework _kapiFramework;
+        #endregion
+
+        #region Constructor
+
+        public ActManager(ConfiguredAccount settings, GlobalPreferences globalPreferences)
+        {
+            _config = settings;
+            GlobalPreferences = globalPreferences;
+            Logger.Instance.Initialize(KAPI.Constants.Constants.ServiceName, 30, true);
+            Logger.Instance.Log("project directory: ");
+
+            switch (_config.ApiSettings.ApiType)
+            {
+                case ApiType.Act:
+                    _awaiFramework = new AWAIFramework(_config.ApiSettings.ServerUrl, _config.ApiSettings.Database,
+                        _config.ApiSettings.Username, _config.ApiSettings.EncryptedPassword);
+                    _awaiFramework.LogIn();
+                    ContactFieldNamesAct = _awaiFramework.GetFields(RecordType.Contact);
+                    break;
+                case ApiType.Kupid:
+                    _kapiFramework = new KAPIFramework(_config.ApiSettings.ServerUrl, _config.ApiSettings.Database,
+                        _config.ApiSettings.Username, _config.ApiSettings.EncryptedPassword);
+                    _kapiFramework.LogIn();
+                    ContactFieldNamesKapi = _kapiFramework.GetFields("Contact");
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException();
+            }
+        }
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// Attempt look up recipients against the API. Then, load the selected record type and attach contents of the RFC822 into the new history record (note)
+        /// </summary>
+        /// <param name="email"></param>
+        public void AttachOutgoingEmail(EmailMessage email)
+        {
+            switch (_config.ApiSettings.ApiType)
+            {
+                case ApiType.Act:
+                    FindContactsAndAttachEmailAsAct(email);
+                    break;
+                case ApiType.Kupid:
+                    FindContactsAndAttachEmailAsKapi(email);
+                    break;
+            }
+        }
+
+        public void AttachIncomingEmail(EmailMessage email)
+        {
+            switch (_config.ApiSettings.ApiType)
+            {
+                case ApiType.Act:
+                    FindSenderAndAttachEmail(email);
+                    break;
+                case ApiType.Kupid:
+                    FindSenderAndAttachEmail(email);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Looks up the sender of an incoming email and attaches the email to the matching contacts
+        /// </summary>
+        /// <param name="o"></param>
+        private void FindSenderAndAttachEmail(EmailMessage o)
+        {
+            var x = "";
+            var y = "";
+
+            Logger.Instance.Log("Email " + o.Subject);
+            if (GlobalPreferences.EnabledExclusionField)
+            {
+                x = GlobalPreferences.ExclusionFieldName;
+                y = GlobalPreferences.ExclusionFieldValue;
+            }
+
+            Logger.Instance.Log("Sender " + o.Sender);
+            var fromList = LookupContactListByEmails(new List<string>() { o.Sender }, _config.RecordToDatabaseUsers, x, y);
+
+            if (fromList == null || fromList.Count == 0)
+            {
+                Logger.Instance.Log("Not attaching.  No recipients found from filtering. We will not log to an ambiguous contact.");
+                return;
+            }
+
+            AttachEmailToAct(o, fromList, true);
+        }
+
+        /// <summary>
+        /// Looks up the recipients of an outgoing email and attaches the email to the matching contacts
+        /// </summary>
+        /// <param name="o"></param>
+        private void FindContactsAndAttachEmailAsAct(EmailMessage o)
+        {
+            var x = "";
+            var y = "";
+
+            Logger.Instance.Log("Email " + o.Subject);
+            if (GlobalPreferences.EnabledExclusionField)
+            {
+                x = GlobalPreferences.ExclusionFieldName;
+                y = GlobalPreferences.ExclusionFieldValue;
+            }
+
+            Logger.Instance.Log("Match Record Fields");
+            foreach (var field in o.Recipient)
+            {
+                Logger.Instance.Log(field);
+            }
+
+            var selectedContacts = LookupContactListByEmails(o.Recipient, _config.RecordToDatabaseUsers, x, y);
+
+            if (selectedContacts == null || selectedContacts.Count == 0)
+            {
+                Logger.Instance.Log("Not attaching.  No recipients found from filtering. We will not log to an ambiguous contact.");
+                return;
+            }
+
+            // attach to all the contacts that were found
+            AttachEmailToAct(o, selectedContacts, false);
+        }
+
+        /// <summary>
+        /// Attach email to History record in API (given each contact in selected contacts)
+        /// </summary>
+        /// <param name="email"></param>
+        /// <param name="selectedContacts"></param>
+        /// <param name="IsIncomingMessage"></param>
+        public void AttachEmailToAct(EmailMessage email, List<Guid> selectedContacts, bool IsIncomingMessage)
+        {
+            Logger.Instance.Log(selectedContacts.Count + " selected contact count");
+            var finalDetails = "";
+
+            if (_config.HistoryRecordingType == HistoryRecordingType.RFC822Details)
+            {
+                finalDetails = email.PlainTextBody;
+            }
+            else if (_config.HistoryRecordingType == HistoryRecordingType.RFC822OnlyNoDetails)
+            {
+                finalDetails = email.PlainTextBody;
+            }
+            else if (_config.HistoryRecordingType == HistoryRecordingType.Details)
+            {
+                finalDetails = "Subject:" + email.Subject;
+            }
+
+            var history = new History
+            {
+                Contacts = new List<ContactLink>()
+            };
+            HistoryType historyType = null;
+
+            if (IsIncomingMessage)
+            {
+                historyType = _awaiFramework.GetHistoryTypeById(_config.IncomingHistoryType);
+            }
+            else
+            {
+                historyType = _awaiFramework.GetHistoryTypeById(_config.OutgoingHistoryType);
+            }
+
+            selectedContacts?.ForEach(x => history.Contacts.Add(new ContactLink { ID = x }));
+            history.StartTime = email.EmailDate;
+            history.EndTime = email.EmailDate;
+            history.Regarding = email.Subject;
+            history.HistoryTypeID = historyType.ID;
+            history.Details = finalDetails;
+            history.ManageUserID = _awaiFramework.CurrentUserID;
+            history.CreateUserID = _awaiFramework.CurrentUserID;
+            var act = _awaiFramework.CreateHistory(history, HistoryFormat.Text);
+            Logger.Instance.Log("History Record for Email Complete");
+
+            // add attachments to history event as required
+            if (_config.HistoryRecordingType == HistoryRecordingType.RFC822Details ||
+                _config.HistoryRecordingType == HistoryRecordingType.RFC822Only)
+            {
+                var attachmentName = CleanFileName(email.Subject);
+                _awaiFramework.CreateAttachmentForHistory(act.ID, email.EmailBytes, attachmentName);
+                Logger.Instance.Log("Email Attachment complete");
+            }
+        }
+
+        /// <summary>
+        /// Cleans the file name for attachments (RFC822 versions) in Act!
+        /// </summary>
+        /// <param name="fileName"></param>
+        /// <returns></returns>
+        public static string CleanFileName(string fileName)
+        {
+            var returnValue = Regex.Replace(fileName, @"^(re:|fw:|fwd:)", "");
+
+            returnValue = (returnValue).Trim().Trim('.');
+
+            if (returnValue.Length > 255)
+            {
+                // Act! has a limit of 255 for some reason. 
+                returnValue = returnValue.Substring(0, 255);
+            }
+
+            return returnValue;
+        }
+
+        /// <summary>
+        /// Return a list of client Ids based on the emails found
+        /// </summary>
+        /// <param name="lstRecipients"></param>
+        /// <param name="includeUsers"></param>
+        /// <returns></returns>
+        public List<Guid> LookupContactListByEmails(List<string> lstRecipients, bool includeUsers, string exclusionField, string exclusionValue)
+        {
+            try
+            {
+                if (lstRecipients.Count == 0)
+                {
+                    return new List<Guid>();
+                }
+
+                var criteria = new List<FilterCriteria>();
+
+                BuildFilterCriteria(lstRecipients, includeUsers, criteria, exclusionField, exclusionValue);
+                return _awaiFramework.GetContacts(criteria).Select(x => x.ID).ToList();
+            }
+            catch (System.Exception ex)
+            {
+                if (ex.Message.Contains("Not Found")) // API error if there are no records to find. Just return empty list here
+                {
+                    return new List<Guid>();
+                }
+                else
+                {
+                    throw ex;
+                }
+            }
+        }
+
+        private void BuildFilterCriteria(List<string> lstRecipients, bool includeUsers, List<FilterCriteria> criteria, string exclusionField, string exclusionValue)
+        {
+            foreach (var email in lstRecipients)
+            {
+                if (!string.IsNullOrEmpty(email))
+                {
+                    var escapedEmail = email.Replace("'", "''");
+
+                    // find all the fields in the settings for email types. 
+                    criteria.Add(new FilterCriteria { FieldName = "Email", Operator = Operator.EqualTo, Value = "'" + escapedEmail + "'", AndOr = AndOr.Or, CaseInsensitiveSearch = true });
+                    criteria.Add(new FilterCriteria { FieldName = "Email2", Operator = Operator.EqualTo, Value = "'" + escapedEmail + "'", AndOr = AndOr.Or, CaseInsensitiveSearch = true });
+                    criteria.Add(new FilterCriteria { FieldName = "Email3", Operator = Operator.EqualTo, Value = "'" + escapedEmail + "'", AndOr = AndOr.Or, CaseInsensitiveSearch = true });
+
+                    // additional email fields
+                    foreach (var field in ContactFieldNamesAct.Where(x => x.Type == FieldType.Email && x.IsCustom == true).ToList())
+                    {
+                        criteria.Add(new FilterCriteria
+                        {
+                            FieldName = field.Name,
+                            Operator = Operator.EqualTo,
+                            Value = "'" + escapedEmail + "'",
+                            AndOr = AndOr.Or,
+                            IsCustomField = field.IsCustom,
+                            CaseInsensitiveSearch = true
+                        });
+                    }
+                }
+            }
+
+            // build exclusion field for advanced filtering if exists
+            if (!string.IsNullOrEmpty(exclusionField))
+            {
+                // check if the rule exists, or are we gonna hit an exception?
+                var field = ContactFieldNamesAct.FirstOrDefault(x => x.DisplayName.ToLower() == exclusionField.ToLower());
+
+                if (field == null)
+                {
+                    throw new Exception("Rule Set does not exist with the configured email filter field:" + exclusionField);
+                }
+
+                criteria[0].LeftBracket = "(";
+                criteria[criteria.Count -1].RightBracket = ")";
+                criteria[criteria.Count - 1].AndOr = AndOr.Blank; // set the last item
+                criteria.Add(new FilterCriteria
+                {
+                    FieldName = field.Name,
+                    Operator = Operator.NotEqualTo,
+                    Value = exclusionValue,
+                    AndOr = AndOr.Blank,
+                    IsCustomField = field.IsCustom,
+                    CaseInsensitiveSearch = true
+                });
+
+            }
+
+            criteria[0].LeftBracket += "(";
+            criteria[criteria.Count - 1].RightBracket += ")";
+            criteria[criteria.Count - 1].AndOr = AndOr.Blank;
+
+            // lookup users in the database if configured
+            if (includeUsers == false)
+            {
+                // only happens if we're not letting the program see the users
+                criteria.Add(new FilterCriteria { FieldName = "RecType", Operator = Operator.EqualTo, Value = "'CO'", AndOr = AndOr.Blank, IsCustomField = false, CaseInsensitiveSearch = false });
+            }
+        }
+        #endregion
+    }
+}

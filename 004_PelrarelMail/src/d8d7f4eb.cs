@@ -1,0 +1,9 @@
+using Pelrarel.Mail.Timestamps;
+
+namespace Pelrarel.Mail.Holders
+{
+    internal class TimestampHolder
+    {
+        public TimestampedValue Payload { get; set; }
+    }
+}
