@@ -63,21 +63,21 @@ namespace Pelrarel.Config
                     return TimeSpan.FromMinutes(10.0);
                 case SyncInterval.ThirtyMinutes:
                     return TimeSpan.FromMinutes(30.0);
-                case SyncInterval.EveryHour:
+                case SyncInterval.OneHour:
                     return TimeSpan.FromHours(1.0);
-                case SyncInterval.Every2Hours:
+                case SyncInterval.TwoHours:
                     return TimeSpan.FromHours(2.0);
-                case SyncInterval.Every4Hours:
+                case SyncInterval.FourHours:
                     return TimeSpan.FromHours(4.0);
-                case SyncInterval.Every6Hours:
+                case SyncInterval.SixHours:
                     return TimeSpan.FromHours(6.0);
-                case SyncInterval.Every8Hours:
+                case SyncInterval.EightHours:
                     return TimeSpan.FromHours(8.0);
-                case SyncInterval.Every10Hours:
+                case SyncInterval.TenHours:
                     return TimeSpan.FromHours(10.0);
-                case SyncInterval.Every12Hours:
+                case SyncInterval.TwelveHours:
                     return TimeSpan.FromHours(12.0);
-                case SyncInterval.Every24Hours:
+                case SyncInterval.OneDay:
                     return TimeSpan.FromHours(24.0);
                 default:
                     throw new Exception("Unknown value for synchronization");

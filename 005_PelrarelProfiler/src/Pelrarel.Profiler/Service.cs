@@ -62,8 +62,6 @@ namespace Pelrarel.Service
             {
                 EVLEVAN.Logging.Logger.Instance.Log(ex.Message, EVLEVAN.Logging.LogLevel.Error);
             }
-
-            ManualSync = false;
         }
         
         private async void Service_SyncRun() {
@@ -209,7 +207,7 @@ namespace Pelrarel.Service
         {
             Logger.Instance.Log("Retrieving emails");
 
-            bool fullHistory = account.HistoryRecordingType == HistoryRecordingType.FullWithThreads || account.HistoryRecordingType == HistoryRecordingType.Full;
+            bool fullHistory = account.HistoryRecordingType == HistoryRecordingType.SubjectAndAttachments || account.HistoryRecordingType == HistoryRecordingType.SubjectBodyAndAttachments;
             List<EmailMessage> emails = mailManager.GetRecentEmailsImap(lastSyncTime, folder, fullHistory);
 
             if (emails == null || emails.Count == 0)

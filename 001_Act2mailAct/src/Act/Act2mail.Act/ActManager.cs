@@ -3,7 +3,7 @@ using AWAI.Framework.Classes;
 using AWAI.Framework.Classes.HistoryType;
 using AWAI.Framework.Filtering;
 using KAPI.Classes.Fields;
-using KQC.Logging;
+using EVLEVAN.Logging;
 using Pelrarel.Config;
 using Pelrarel.Shared.Dto;
 using System;
@@ -40,18 +40,18 @@ namespace Pelrarel.Act
         {
             _config = settings;
             GlobalPreferences = globalPreferences;
-            Logger.Instance.Initialize(KAPI.Constants.Constants.ServiceName, 30, true);
+            Logger.Instance.Initialize(Pelrarel.Shared.Misc.Constants.ServiceName, 30, true);
             Logger.Instance.Log("project directory: ");
 
             switch (_config.ApiSettings.ApiType)
             {
-                case ApiType.Act:
+                case ApiType.ActApi:
                     _awaiFramework = new AWAIFramework(_config.ApiSettings.ServerUrl, _config.ApiSettings.Database,
                         _config.ApiSettings.Username, _config.ApiSettings.EncryptedPassword);
                     _awaiFramework.LogIn();
                     ContactFieldNamesAct = _awaiFramework.GetFields(RecordType.Contact);
                     break;
-                case ApiType.Kupid:
+                case ApiType.Kapi:
                     _kapiFramework = new KAPIFramework(_config.ApiSettings.ServerUrl, _config.ApiSettings.Database,
                         _config.ApiSettings.Username, _config.ApiSettings.EncryptedPassword);
                     _kapiFramework.LogIn();
@@ -73,10 +73,10 @@ namespace Pelrarel.Act
         {
             switch (_config.ApiSettings.ApiType)
             {
-                case ApiType.Act:
+                case ApiType.ActApi:
                     FindContactsAndAttachEmailAsAct(email);
                     break;
-                case ApiType.Kupid:
+                case ApiType.Kapi:
                     FindContactsAndAttachEmailAsKapi(email);
                     break;
             }
@@ -86,11 +86,11 @@ namespace Pelrarel.Act
         {
             switch (_config.ApiSettings.ApiType)
             {
-                case ApiType.Act:
+                case ApiType.ActApi:
                     FindSenderAndAttachEmail(email);
                     break;
-                case ApiType.Kupid:
-                    FindSenderAndAttachEmail(email);
+                case ApiType.Kapi:
+                    FindContactsAndAttachEmailAsKapi(email, new List<string>() { email.Sender }, true);
                     break;
             }
         }
@@ -168,15 +168,15 @@ namespace Pelrarel.Act
             Logger.Instance.Log(selectedContacts.Count + " selected contact count");
             var finalDetails = "";
 
-            if (_config.HistoryRecordingType == HistoryRecordingType.RFC822Details)
+            if (_config.HistoryRecordingType == HistoryRecordingType.SubjectBodyAndAttachments)
             {
                 finalDetails = email.PlainTextBody;
             }
-            else if (_config.HistoryRecordingType == HistoryRecordingType.RFC822OnlyNoDetails)
+            else if (_config.HistoryRecordingType == HistoryRecordingType.SubjectAndBody)
             {
                 finalDetails = email.PlainTextBody;
             }
-            else if (_config.HistoryRecordingType == HistoryRecordingType.Details)
+            else if (_config.HistoryRecordingType == HistoryRecordingType.Subject)
             {
                 finalDetails = "Subject:" + email.Subject;
             }
@@ -189,11 +189,11 @@ namespace Pelrarel.Act
 
             if (IsIncomingMessage)
             {
-                historyType = _awaiFramework.GetHistoryTypeById(_config.IncomingHistoryType);
+                historyType = Framework.GetHistoryTypeById(_config.IncomingHistoryType);
             }
             else
             {
-                historyType = _awaiFramework.GetHistoryTypeById(_config.OutgoingHistoryType);
+                historyType = Framework.GetHistoryTypeById(_config.OutgoingHistoryType);
             }
 
             selectedContacts?.ForEach(x => history.Contacts.Add(new ContactLink { ID = x }));
@@ -202,17 +202,17 @@ namespace Pelrarel.Act
             history.Regarding = email.Subject;
             history.HistoryTypeID = historyType.ID;
             history.Details = finalDetails;
-            history.ManageUserID = _awaiFramework.CurrentUserID;
-            history.CreateUserID = _awaiFramework.CurrentUserID;
-            var act = _awaiFramework.CreateHistory(history, HistoryFormat.Text);
+            history.ManageUserID = Framework.CurrentUserID;
+            history.CreateUserID = Framework.CurrentUserID;
+            var act = Framework.CreateHistory(history, HistoryFormat.Text);
             Logger.Instance.Log("History Record for Email Complete");
 
             // add attachments to history event as required
-            if (_config.HistoryRecordingType == HistoryRecordingType.RFC822Details ||
-                _config.HistoryRecordingType == HistoryRecordingType.RFC822Only)
+            if (_config.HistoryRecordingType == HistoryRecordingType.SubjectBodyAndAttachments ||
+                _config.HistoryRecordingType == HistoryRecordingType.SubjectAndAttachments)
             {
                 var attachmentName = CleanFileName(email.Subject);
-                _awaiFramework.CreateAttachmentForHistory(act.ID, email.EmailBytes, attachmentName);
+                Framework.CreateAttachmentForHistory(act.ID, email.EmailBytes, attachmentName);
                 Logger.Instance.Log("Email Attachment complete");
             }
         }
@@ -255,7 +255,7 @@ namespace Pelrarel.Act
                 var criteria = new List<FilterCriteria>();
 
                 BuildFilterCriteria(lstRecipients, includeUsers, criteria, exclusionField, exclusionValue);
-                return _awaiFramework.GetContacts(criteria).Select(x => x.ID).ToList();
+                return Framework.GetContacts(criteria).Select(x => x.ID).ToList();
             }
             catch (System.Exception ex)
             {
@@ -284,7 +284,7 @@ namespace Pelrarel.Act
                     criteria.Add(new FilterCriteria { FieldName = "Email3", Operator = Operator.EqualTo, Value = "'" + escapedEmail + "'", AndOr = AndOr.Or, CaseInsensitiveSearch = true });
 
                     // additional email fields
-                    foreach (var field in ContactFieldNamesAct.Where(x => x.Type == FieldType.Email && x.IsCustom == true).ToList())
+                    foreach (var field in ContactFields.Where(x => x.Type == FieldType.Email && x.IsCustom == true).ToList())
                     {
                         criteria.Add(new FilterCriteria
                         {
@@ -303,7 +303,7 @@ namespace Pelrarel.Act
             if (!string.IsNullOrEmpty(exclusionField))
             {
                 // check if the rule exists, or are we gonna hit an exception?
-                var field = ContactFieldNamesAct.FirstOrDefault(x => x.DisplayName.ToLower() == exclusionField.ToLower());
+                var field = ContactFields.FirstOrDefault(x => x.DisplayName.ToLower() == exclusionField.ToLower());
 
                 if (field == null)
                 {

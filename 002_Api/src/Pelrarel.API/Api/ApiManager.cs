@@ -4,7 +4,8 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Pelrarel.Config;
 using Pelrarel.Shared.Api;
-using KQC.Logging;
+using Pelrarel.Shared.Misc;
+using EVLEVAN.Logging;
 using Newtonsoft.Json;
 
 namespace Pelrarel.API

@@ -14,7 +14,7 @@ using Pelrarel.Mail.Timestamps;
 
 using Newtonsoft.Json;
 
-using KQC.Logging;
+using EVLEVAN.Logging;
 using System.Net.Http;
 using System.Web;
 using System.IO;
@@ -53,11 +53,11 @@ namespace Pelrarel.Classes.Mail {
         #endregion
 
         private void RestartConnection() {
-            if (_settings.EmailType == EmailType.Exchange) {
+            if (_settings.EmailType == EmailType.IMAP) {
                 _ChilkatImap.Ssl = _settings.UseSsl;
                 _ChilkatImap.Port = _settings.Port;
                 _ChilkatImap.StartTls = _settings.UseTls;
-            } else if (_settings.EmailType == EmailType.Gmail || _settings.EmailType == EmailType.Microsoft) {
+            } else if (_settings.EmailType == EmailType.Google || _settings.EmailType == EmailType.Microsoft) {
                 MailAuthHelper();
                 _ChilkatImap.Port = 993;
                 _ChilkatImap.Ssl = true;
@@ -73,9 +73,9 @@ namespace Pelrarel.Classes.Mail {
                 return;
 
             if (_settings.EmailType == EmailType.Microsoft)
-                baseUrl = "https://oauth.example/microsoft";
-            else if (_settings.EmailType == EmailType.Gmail)
-                baseUrl = "https://oauth.example/google";
+                baseUrl = Constants.OAuthHostname + "microsoft";
+            else if (_settings.EmailType == EmailType.Google)
+                baseUrl = Constants.OAuthHostname + "google";
 
             using (HttpClient httpClient = new HttpClient()) {
                 using (var request = new HttpRequestMessage(HttpMethod.Get, $"{baseUrl}/refresh?token={HttpUtility.UrlEncode(_settings.OAuthRefreshToken)}")) {
@@ -99,7 +99,7 @@ namespace Pelrarel.Classes.Mail {
             _settings.OAuthRefreshToken = authTokens.RefreshToken;
 
             using (HttpClient httpClient = new HttpClient()) {
-                using (HttpRequestMessage r2 = new HttpRequestMessage(new HttpMethod("POST"), "https://api.example/v1/mail/" + Id.ToString())) {
+                using (HttpRequestMessage r2 = new HttpRequestMessage(new HttpMethod("POST"), Constants.Hostname + "v1/mail/" + Id.ToString())) {
                     r2.Headers.Add("Authorization", "Bearer " + LantenoToken);
                     r2.Headers.Add("Accept", "application/json");
                     r2.Headers.Add("device", Environment.MachineName);
@@ -120,7 +120,7 @@ namespace Pelrarel.Classes.Mail {
         public List<EmailMessage> GetRecentEmailsImap(DateTime lastSyncDate, string folderName, bool saveEmailBytes) {
             List<EmailMessage> emails = new List<EmailMessage>();
 
-            if (_settings.EmailType == EmailType.Gmail) {
+            if (_settings.EmailType == EmailType.Google) {
                 // Gmail IMAP requires the password to equal the OAuth Access Token
                 _settings.Host = "imap.gmail.com";
                 _ChilkatImap.AuthMethod = "XOAUTH2";
@@ -214,7 +214,7 @@ namespace Pelrarel.Classes.Mail {
 
                 Logger.Instance.Log("Using folder " + folderName);
 
-                using (var request = new HttpRequestMessage(HttpMethod.Get, $"https://graph.microsoft.com/v1.0/me/mailFolders/{folderName.ToUpper()}/messages?select=id&$filter=receivedDateTime ge {lastSyncDate.AddDays(-1).ToString("yyy-MM-dd")} and receivedDateTime le {DateTime.Now.AddDays(1).ToString("yyy-MM-dd")}&$top=1000")) {
+                using (var request = new HttpRequestMessage(HttpMethod.Get, $"{Constants.GraphHostname}v1.0/me/mailFolders/{folderName.ToUpper()}/messages?select=id&$filter=receivedDateTime ge {lastSyncDate.AddDays(-1).ToString("yyy-MM-dd")} and receivedDateTime le {DateTime.Now.AddDays(1).ToString("yyy-MM-dd")}&$top=1000")) {
                     request.Headers.Add("Authorization", "Bearer " + _settings.OAuthAccessToken);
                     var response = httpClient.SendAsync(request).Result;
 
@@ -234,7 +234,7 @@ namespace Pelrarel.Classes.Mail {
 
             foreach (GoogleEmailId emailId in emailIds.Messages) {
                 using (HttpClient httpClient2 = new HttpClient()) {
-                    using (var request2 = new HttpRequestMessage(HttpMethod.Get, $"https://graph.microsoft.com/v1.0/users/{_settings.EmailAddress}/messages/{emailId.Id}?select=internetMessageHeaders,import,body,subject,from,sender")) {
+                    using (var request2 = new HttpRequestMessage(HttpMethod.Get, $"{Constants.GraphHostname}v1.0/users/{_settings.EmailAddress}/messages/{emailId.Id}?select=internetMessageHeaders,import,body,subject,from,sender")) {
                         request2.Headers.Add("Authorization", "Bearer " + _settings.OAuthAccessToken);
                         var response2 = httpClient2.SendAsync(request2).Result;
 
@@ -250,7 +250,7 @@ namespace Pelrarel.Classes.Mail {
                         }
 
                         Chilkat.StringBuilder sbMime = new Chilkat.StringBuilder();
-                        sbMime.Append(email.Text());
+                        sbMime.Append(email.Text);
                         sbMime.Decode("base64", "us-ascii");
 
                         Chilkat.Email message = new Chilkat.Email();
