@@ -1,6 +1,6 @@
 // Stand-in for AWAI.Framework, the Act! and Kupid client library, which can't be had here; not the real library.
 // Its CRM is a JSON file: ApiSettings.ServerUrl is the folder and Database the file's name in it, holding
-// Users (ID, Name, Password), Fields (Name, DisplayName, Type, IsCustom), HistoryTypes (ID, Name) and
+// Users (ID, Name, Password), Fields (Name, DisplayName, Type, IsCustom), HistoryTypes (ID) and
 // Contacts (ID and field values; RecType "CO" for a contact, another value for a database user).
 // Histories and attachments created through it are appended to "<Database>.histories.jsonl" beside that file.
 // Only the members that ActManager calls are here.
@@ -152,7 +152,6 @@ namespace AWAI.Framework.Classes.HistoryType
     public class HistoryType
     {
         public int ID { get; set; }
-        public string Name { get; set; }
     }
 }
 

@@ -1,7 +1,6 @@
 using AWAI.Framework;
 using AWAI.Framework.Classes;
 using EVLEVAN.Logging;
-using KAPI.Classes.Fields;
 using Pelrarel.Shared.Dto;
 using System.Collections.Generic;
 
