@@ -235,7 +235,9 @@ namespace AWAI.Framework.Filtering
         private bool Test(Dictionary<string, string> record)
         {
             record.TryGetValue(FieldName, out string actual);
-            string expected = Value.Length > 1 && Value.StartsWith("'") && Value.EndsWith("'") ? Value.Substring(1, Value.Length - 2).Replace("''", "'") : Value;
+            if (Value == null || Value.Length < 2 || !Value.StartsWith("'") || !Value.EndsWith("'"))
+                throw new Exception("Malformed filter: the value of " + FieldName + " is not a quoted string");
+            string expected = Value.Substring(1, Value.Length - 2).Replace("''", "'");
             bool equal = string.Equals(actual, expected, CaseInsensitiveSearch ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
             return Operator == Operator.EqualTo ? equal : !equal;
         }

@@ -89,11 +89,13 @@ namespace Pelrarel.Tests
             var error = Assert.Throws<Exception>(() => new ActManager(account, exclusion).AttachOutgoingEmail(Mail("sync@example.com", "alice@example.com")));
             Assert.StartsWith("Rule Set does not exist", error.Message);
 
-            // No match records nothing; Subject records the subject as details and attaches nothing
+            // No match, or no address, records nothing; Subject records the subject as details and attaches nothing
             account = TestData.CrmAccount(ApiType.ActApi);
             account.HistoryRecordingType = HistoryRecordingType.Subject;
             var manager = new ActManager(account, new GlobalPreferences());
             manager.AttachOutgoingEmail(Mail("sync@example.com", "o'neil@example.com"));
+            manager.AttachOutgoingEmail(Mail("sync@example.com", ""));
+            manager.AttachIncomingEmail(Mail(null));
             Assert.Empty(TestData.Records(account));
             manager.AttachOutgoingEmail(Mail("sync@example.com", "alice@example.com"));
             Assert.Equal("Subject:fw: Offer.", (string)TestData.Records(account).Single()["Details"]);

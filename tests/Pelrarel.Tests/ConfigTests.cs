@@ -29,7 +29,11 @@ namespace Pelrarel.Tests
         [Fact]
         public void PasswordCipherDecryptsTheApiPasswords()
         {
-            // Encrypted apart from the service: Base64 of IV + AES-256-CBC, as stubs/data/standin.json holds it
+            // Encrypted apart from the service: Base64 of IV + AES-256-CBC, as stubs/data/standin.json holds it;
+            // the key is a setting, not part of the program
+            Environment.SetEnvironmentVariable("PELRAREL_PASSWORD_KEY", null);
+            Assert.ThrowsAny<Exception>(() => new PasswordCipher().Decrypt("IMI6cXh4QTBrHlJ3ipLrAFzxL0f0h2ZZ3VWmMvK83Mw="));
+            Environment.SetEnvironmentVariable("PELRAREL_PASSWORD_KEY", TestData.PasswordKey);
             Assert.Equal("mailpass", new PasswordCipher().Decrypt("IMI6cXh4QTBrHlJ3ipLrAFzxL0f0h2ZZ3VWmMvK83Mw="));
             Assert.Null(new PasswordCipher().Decrypt(null));
         }

@@ -69,6 +69,7 @@ namespace Pelrarel.Tests
                 TestData.StoreMail("Sent", "sync@example.com", "bob.work@example.com", subject + " out");
                 TestData.StoreMail("INBOX", "carol@example.com", "sync@example.com", subject + " in");
                 server.AccountActive = true;
+                DateTime activated = DateTime.Now;
                 Call(service, "OnCustomCommand", 129);
                 TestData.WaitFor(() => TestData.Records(account).Count == 4, 120);
 
@@ -80,6 +81,15 @@ namespace Pelrarel.Tests
                 Assert.Equal(Guid.Parse("c0000000-0000-4000-8000-00000000000c"), (Guid)incoming["Contacts"].Single()["ID"]);
                 Assert.Equal(2, (int)incoming["HistoryTypeID"]);
                 Assert.Equal(2, records.Count(r => r["Attachment"] != null));
+
+                // A run that fails (the API refuses the token) leaves the last sync time of the run that got through
+                TestData.WaitFor(() => new ConfigurationManager().LoadConfig().LastSyncTicks > activated.Ticks, 30);
+                var config = new ConfigurationManager().LoadConfig();
+                config.Token = "refused-token";
+                new ConfigurationManager().SaveConfig(config);
+                Call(service, "OnCustomCommand", 129);
+                TestData.WaitFor(() => log.ToString().Contains("Error during email sync"), 90);
+                Assert.Equal(config.LastSyncTicks, new ConfigurationManager().LoadConfig().LastSyncTicks);
             }
             finally
             {

@@ -24,6 +24,7 @@ namespace Pelrarel.Tests
     {
         public const string Token = "test-token";
         public const string RefreshToken = "test-refresh-token";
+        public const string PasswordKey = "Pelrarel Link2 Mail Sync";
 
         public static string NewFolder()
         {
@@ -60,6 +61,7 @@ namespace Pelrarel.Tests
 
         /// <summary>
         /// Starts the stand-in server on a free port with the settings, and points the service's addresses at it
+        /// and its password key at the one that the stand-in's passwords are encrypted with
         /// </summary>
         public static StandInServer StartStandIn(PelraRelSettings settings, out string folder)
         {
@@ -76,6 +78,7 @@ namespace Pelrarel.Tests
             Environment.SetEnvironmentVariable("PELRAREL_API_URL", prefix + "api/");
             Environment.SetEnvironmentVariable("PELRAREL_OAUTH_URL", prefix + "oauth/");
             Environment.SetEnvironmentVariable("PELRAREL_GRAPH_URL", prefix + "graph/");
+            Environment.SetEnvironmentVariable("PELRAREL_PASSWORD_KEY", PasswordKey);
             return server;
         }
 

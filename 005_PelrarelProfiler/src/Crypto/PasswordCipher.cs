@@ -8,10 +8,11 @@ namespace Crypto
     /// <summary>
     /// Decrypts the passwords that the Pelrarel API serves: Base64 of a 16-byte IV followed by
     /// the AES-256-CBC (PKCS7) ciphertext of the UTF-8 password, keyed by the SHA-256 of the passphrase
+    /// (setting: PELRAREL_PASSWORD_KEY)
     /// </summary>
     public class PasswordCipher
     {
-        internal const string Passphrase = "Pelrarel Link2 Mail Sync";
+        internal static string Passphrase => Environment.GetEnvironmentVariable("PELRAREL_PASSWORD_KEY");
 
         public string Decrypt(string encrypted)
         {

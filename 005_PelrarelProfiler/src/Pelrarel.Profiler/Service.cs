@@ -108,8 +108,6 @@ namespace Pelrarel.Service
                     Logger.Instance.Log($"Last sync time was: {_lastSyncTime}");
                     DateTime lastSyncTimeInner = _lastSyncTime;
                     _lastSyncTime = DateTime.Now;
-                    config.LastSyncTicks = _lastSyncTime.Ticks;
-                    new ConfigurationManager().SaveConfig(config);
 
                     if (lastSyncTimeInner == DateTime.MinValue)
                     {
@@ -125,6 +123,8 @@ namespace Pelrarel.Service
                     AccountStatus accountStatus = ApiManager.Instance.GetAccountStatus().Result;
                     if (DateTimeOffset.UtcNow > accountStatus.Expiry) {
                         Logger.Instance.Log("User does not have an active, non-expired account.", LogLevel.Warning);
+                        config.LastSyncTicks = _lastSyncTime.Ticks;
+                        new ConfigurationManager().SaveConfig(config);
                         Thread.Sleep(60000);
                         continue;
                     }
@@ -190,10 +190,15 @@ namespace Pelrarel.Service
                             Logger.Instance.Log($"Error processing account {account.MailSettings.EmailAddress} (Profiler): {ex}", LogLevel.Error);
                         }
                     }
+
+                    // Save the start of this run as the last sync time only once the run got through
+                    config.LastSyncTicks = _lastSyncTime.Ticks;
+                    new ConfigurationManager().SaveConfig(config);
                 }
                 catch (Exception ex)
                 {
                     Logger.Instance.Log($"Error during email sync: {ex.Message}", LogLevel.Error);
+                    Thread.Sleep(60000);
                 }
                 finally
                 {

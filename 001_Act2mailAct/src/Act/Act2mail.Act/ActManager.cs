@@ -247,7 +247,7 @@ namespace Pelrarel.Act
         {
             try
             {
-                if (lstRecipients.Count == 0)
+                if (lstRecipients.All(string.IsNullOrEmpty))
                 {
                     return new List<Guid>();
                 }
@@ -317,7 +317,7 @@ namespace Pelrarel.Act
                 {
                     FieldName = field.Name,
                     Operator = Operator.NotEqualTo,
-                    Value = exclusionValue,
+                    Value = "'" + exclusionValue?.Replace("'", "''") + "'",
                     AndOr = AndOr.Blank,
                     IsCustomField = field.IsCustom,
                     CaseInsensitiveSearch = true

@@ -136,7 +136,7 @@ namespace Pelrarel.Classes.Mail {
             if (!_ChilkatImap.Login(_settings.Username, _settings.Password))
                 throw new Exception("Could not authenticate\r\n" + _ChilkatImap.LastErrorText);
 
-            if (folderName.ToLower() != "all mail") {
+            if (folderName.ToLower() == "all mail") {
                 if (_settings.Host.ToLower().Trim() == "outlook.office365.com") {
                     if (folderName.ToLower() == "inbox")
                         folderName = "INBOX";
