@@ -72,7 +72,7 @@ namespace Pelrarel.Service
                 // Skip rest of loop if Sync is still running
                 if (_isSyncRunning) continue;
 
-                var _RESULT = new Dictionary<string, ActManager>();
+                var actManagers = new Dictionary<string, ActManager>();
 
                 try
                 {
@@ -162,15 +162,15 @@ namespace Pelrarel.Service
 
                             // Create Act manager for each user, or reuse the existing one
                             ActManager actManager;
-                            if (!_RESULT.ContainsKey(account.ApiSettings.Username))
+                            if (!actManagers.ContainsKey(account.ApiSettings.Username))
                             {
                                 Logger.Instance.Log("Creating Act manager");
                                 actManager = new ActManager(account, settings.GlobalPreferences);
-                                _RESULT.Add(account.ApiSettings.Username, actManager);
+                                actManagers.Add(account.ApiSettings.Username, actManager);
                             }
                             else
                             {
-                                actManager = _RESULT[account.ApiSettings.Username];
+                                actManager = actManagers[account.ApiSettings.Username];
                             }
 
                             if (account.RecordOutgoing)
@@ -203,7 +203,7 @@ namespace Pelrarel.Service
                 finally
                 {
                     _isSyncRunning = false;
-                    _RESULT = null;
+                    actManagers = null;
                 }
             } while (!_cancellationTokenSource.IsCancellationRequested);
         }

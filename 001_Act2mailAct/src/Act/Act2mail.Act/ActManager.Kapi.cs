@@ -21,15 +21,15 @@ namespace Pelrarel.Act
         /// <summary>
         /// Looks up the Kupid contacts matching the addresses (the recipients of an outgoing email, or the sender of an incoming one) and attaches the email to them
         /// </summary>
-        /// <param name="o"></param>
+        /// <param name="email"></param>
         /// <param name="addresses">Addresses to match, the recipients when null</param>
         /// <param name="isIncomingMessage"></param>
-        private void FindContactsAndAttachEmailAsKapi(EmailMessage o, List<string> addresses = null, bool isIncomingMessage = false)
+        private void FindContactsAndAttachEmailAsKapi(EmailMessage email, List<string> addresses = null, bool isIncomingMessage = false)
         {
             var exclusion = GlobalPreferences.EnabledExclusionField;
 
-            Logger.Instance.Log("Email " + o.Subject);
-            var selectedContacts = LookupContactListByEmails(addresses ?? o.Recipient, _config.RecordToDatabaseUsers,
+            Logger.Instance.Log("Email " + email.Subject);
+            var selectedContacts = LookupContactListByEmails(addresses ?? email.Recipient, _config.RecordToDatabaseUsers,
                 exclusion ? GlobalPreferences.ExclusionFieldName : "", exclusion ? GlobalPreferences.ExclusionFieldValue : "");
 
             if (selectedContacts.Count == 0)
@@ -38,7 +38,7 @@ namespace Pelrarel.Act
                 return;
             }
 
-            AttachEmailToAct(o, selectedContacts, isIncomingMessage);
+            AttachEmailToAct(email, selectedContacts, isIncomingMessage);
         }
     }
 }

@@ -98,21 +98,21 @@ namespace Pelrarel.Act
         /// <summary>
         /// Looks up the sender of an incoming email and attaches the email to the matching contacts
         /// </summary>
-        /// <param name="o"></param>
-        private void FindSenderAndAttachEmail(EmailMessage o)
+        /// <param name="email"></param>
+        private void FindSenderAndAttachEmail(EmailMessage email)
         {
-            var x = "";
-            var y = "";
+            var exclusionField = "";
+            var exclusionValue = "";
 
-            Logger.Instance.Log("Email " + o.Subject);
+            Logger.Instance.Log("Email " + email.Subject);
             if (GlobalPreferences.EnabledExclusionField)
             {
-                x = GlobalPreferences.ExclusionFieldName;
-                y = GlobalPreferences.ExclusionFieldValue;
+                exclusionField = GlobalPreferences.ExclusionFieldName;
+                exclusionValue = GlobalPreferences.ExclusionFieldValue;
             }
 
-            Logger.Instance.Log("Sender " + o.Sender);
-            var fromList = LookupContactListByEmails(new List<string>() { o.Sender }, _config.RecordToDatabaseUsers, x, y);
+            Logger.Instance.Log("Sender " + email.Sender);
+            var fromList = LookupContactListByEmails(new List<string>() { email.Sender }, _config.RecordToDatabaseUsers, exclusionField, exclusionValue);
 
             if (fromList == null || fromList.Count == 0)
             {
@@ -120,32 +120,32 @@ namespace Pelrarel.Act
                 return;
             }
 
-            AttachEmailToAct(o, fromList, true);
+            AttachEmailToAct(email, fromList, true);
         }
 
         /// <summary>
         /// Looks up the recipients of an outgoing email and attaches the email to the matching contacts
         /// </summary>
-        /// <param name="o"></param>
-        private void FindContactsAndAttachEmailAsAct(EmailMessage o)
+        /// <param name="email"></param>
+        private void FindContactsAndAttachEmailAsAct(EmailMessage email)
         {
-            var x = "";
-            var y = "";
+            var exclusionField = "";
+            var exclusionValue = "";
 
-            Logger.Instance.Log("Email " + o.Subject);
+            Logger.Instance.Log("Email " + email.Subject);
             if (GlobalPreferences.EnabledExclusionField)
             {
-                x = GlobalPreferences.ExclusionFieldName;
-                y = GlobalPreferences.ExclusionFieldValue;
+                exclusionField = GlobalPreferences.ExclusionFieldName;
+                exclusionValue = GlobalPreferences.ExclusionFieldValue;
             }
 
             Logger.Instance.Log("Match Record Fields");
-            foreach (var field in o.Recipient)
+            foreach (var field in email.Recipient)
             {
                 Logger.Instance.Log(field);
             }
 
-            var selectedContacts = LookupContactListByEmails(o.Recipient, _config.RecordToDatabaseUsers, x, y);
+            var selectedContacts = LookupContactListByEmails(email.Recipient, _config.RecordToDatabaseUsers, exclusionField, exclusionValue);
 
             if (selectedContacts == null || selectedContacts.Count == 0)
             {
@@ -154,7 +154,7 @@ namespace Pelrarel.Act
             }
 
             // attach to all the contacts that were found
-            AttachEmailToAct(o, selectedContacts, false);
+            AttachEmailToAct(email, selectedContacts, false);
         }
 
         /// <summary>
