@@ -67,7 +67,6 @@ namespace Pelrarel.Classes.Mail {
         private void MailAuthHelper() {
             OAuthTokens authTokens = null;
             string baseUrl = "";
-            string body;
 
             if (DateTimeOffset.Now <= _settings.OAuthExpiryDate)
                 return;
@@ -99,16 +98,14 @@ namespace Pelrarel.Classes.Mail {
             _settings.OAuthRefreshToken = authTokens.RefreshToken;
 
             using (HttpClient httpClient = new HttpClient()) {
-                using (HttpRequestMessage r2 = new HttpRequestMessage(new HttpMethod("POST"), Constants.Hostname + "v1/mail/" + Id.ToString())) {
-                    r2.Headers.Add("Authorization", "Bearer " + LantenoToken);
-                    r2.Headers.Add("Accept", "application/json");
-                    r2.Headers.Add("device", Environment.MachineName);
+                using (HttpRequestMessage saveTokensRequest = new HttpRequestMessage(new HttpMethod("POST"), Constants.Hostname + "v1/mail/" + Id.ToString())) {
+                    saveTokensRequest.Headers.Add("Authorization", "Bearer " + LantenoToken);
+                    saveTokensRequest.Headers.Add("Accept", "application/json");
+                    saveTokensRequest.Headers.Add("device", Environment.MachineName);
 
-                    body = JsonConvert.SerializeObject(JsonConvert.SerializeObject(authTokens));
+                    saveTokensRequest.Content = new StringContent(JsonConvert.SerializeObject(JsonConvert.SerializeObject(authTokens)), System.Text.Encoding.UTF8, "application/json");
 
-                    r2.Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
-
-                    httpClient.SendAsync(r2).Wait();
+                    httpClient.SendAsync(saveTokensRequest).Wait();
                 }
             }
         }
@@ -186,9 +183,7 @@ namespace Pelrarel.Classes.Mail {
         }
 
         private static byte[] GetEmailBytes(Chilkat.Email email) {
-            string filepath;
-
-            filepath = Path.Combine(Path.GetTempPath(), "mail.eml");
+            string filepath = Path.Combine(Path.GetTempPath(), "mail.eml");
 
             if (File.Exists(filepath))
                 File.Delete(filepath);
@@ -276,8 +271,7 @@ namespace Pelrarel.Classes.Mail {
             EmailMessage message = new EmailMessage() { EmailDate = current.LocalDate, Subject = current.Subject, PlainTextBody = current.GetPlainTextBody(), HtmlBody = current.GetHtmlBody(), Recipient = to, Sender = current.FromAddress };
 
             for (int x = 0; x < current.NumTo; x++) {
-                string email = current.GetToAddr(x);
-                to.Add(email);
+                to.Add(current.GetToAddr(x));
             }
 
             if (saveEmailBytes)

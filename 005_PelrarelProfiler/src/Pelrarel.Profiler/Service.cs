@@ -116,8 +116,7 @@ namespace Pelrarel.Service
 
 
                     // Initialize API at the start
-                    string token = config.Token;
-                    ApiManager.Instance.Initialize(token);
+                    ApiManager.Instance.Initialize(config.Token);
 
                     // Check if user has an active, non-expired account. If not, skip this run.
                     AccountStatus accountStatus = ApiManager.Instance.GetAccountStatus().Result;

@@ -226,7 +226,7 @@ namespace Pelrarel.Act
         {
             var returnValue = Regex.Replace(fileName, @"^(re:|fw:|fwd:)", "");
 
-            returnValue = (returnValue).Trim().Trim('.');
+            returnValue = returnValue.Trim().Trim('.');
 
             if (returnValue.Length > 255)
             {

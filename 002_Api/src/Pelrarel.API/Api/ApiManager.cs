@@ -72,7 +72,7 @@ namespace Pelrarel.API
 
                 var responseMessage = await Client.SendAsync(httpRequestMessage);
 
-                if ((int) responseMessage.StatusCode >= 200 && (int) responseMessage.StatusCode <= 202 || responseMessage.StatusCode == HttpStatusCode.NoContent)
+                if (responseMessage.StatusCode >= HttpStatusCode.OK && responseMessage.StatusCode <= HttpStatusCode.Accepted || responseMessage.StatusCode == HttpStatusCode.NoContent)
                 {
                     var msgContentString = await responseMessage.Content.ReadAsStringAsync();
                     return FromJson<T>(msgContentString);
